@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
+using GpuModule;
 using RenderCore;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
