@@ -28,7 +28,7 @@ public sealed class SmokeHost
     public readonly RTHandle CameraColor = new() { name = "CameraColor" };
     public readonly RTHandle CameraDepth = new() { name = "CameraDepth" };
 
-    public SmokeHost(bool renderShadow = true)
+    public SmokeHost()
     {
         Render = new ParticleRenderPass
         {
@@ -43,7 +43,7 @@ public sealed class SmokeHost
                 EmissionConfig = CreateEmissionConfig(),
                 EmissionCapacity = 64,
                 MaxEmissiveWheels = 16,
-                RenderShadow = renderShadow
+                RenderShadow = true
             },
             Run = true
         };
