@@ -33,16 +33,16 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private readonly Dictionary<int, ComputeBuffer> _constantBuffers = new();
-
         public Material(string name)
         {
             this.name = name;
         }
 
+        /// <summary>
+        /// Binds for the GPU in the engine; nothing here reads it back.
+        /// </summary>
         public void SetConstantBuffer(int nameID, ComputeBuffer value, int offset, int size)
         {
-            _constantBuffers[nameID] = value;
         }
     }
 
