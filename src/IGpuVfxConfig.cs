@@ -140,11 +140,11 @@ public abstract class GpuVfxBase
     
     protected void BindClearData(CommandBuffer buffer, ComputeShader shader, int kernel)
     {
-        // Clear reads the other buffer and writes the current one, the reverse of update, so its
-        // output lands in the buffer the next update reads.
-        buffer.SetComputeBufferParam(shader, kernel, ShaderProperties.AliveBuffer, ActualParticleBuffers.Item2);
+        // Clear reads the current buffer and writes the other, as update does, so after the flip its
+        // output is the buffer the next update reads.
+        buffer.SetComputeBufferParam(shader, kernel, ShaderProperties.AliveBuffer, ActualParticleBuffers.Item1);
         buffer.SetComputeBufferParam(shader, kernel, ShaderProperties.CounterStorage, _updateData.CounterStorage);
-        buffer.SetComputeBufferParam(shader, kernel, ShaderProperties.NextFrame, ActualParticleBuffers.Item1);
+        buffer.SetComputeBufferParam(shader, kernel, ShaderProperties.NextFrame, ActualParticleBuffers.Item2);
     }
 
     /// <summary>

@@ -196,9 +196,8 @@ public class TireSmokeVfx : GpuVfxBase
 
             buffer.SetComputeIntParam(shader, LocalShaderProperties.ClearId, (int)cars[i]);
             BindClearData(buffer, shader, kernel);
-            // Integer division by 64 drops the remainder, e.g. 1000 particles give 15 groups
-            // covering 960.
-            buffer.DispatchCompute(shader, kernel, _config.SpawnParams.TotalParticles / 64, 1, 1);
+            // Groups of 64 rounded up, e.g. 1000 particles give 16 groups, so none is left out.
+            buffer.DispatchCompute(shader, kernel, (int)math.ceil(_config.SpawnParams.TotalParticles / 64f), 1, 1);
 
             UpdateState++;
         }
