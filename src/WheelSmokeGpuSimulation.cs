@@ -210,9 +210,11 @@ public class WheelSmokeGpuSimulation
     }
 
     /// <summary>
-    /// Shadow rendering is subscribed but does nothing.
+    /// Draws the smoke's shadow pass into the shadow atlas when RenderShadow is set.
     /// </summary>
     private void RenderShadows(CommandBuffer buffer)
     {
+        if (_renderShadows)
+            _vfx.RenderShadow(buffer);
     }
 }

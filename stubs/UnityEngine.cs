@@ -309,6 +309,11 @@ namespace UnityEngine
             _buffers[nameID] = value;
         }
 
+        /// <summary>
+        /// What is bound under nameID now, for reading the record.
+        /// </summary>
+        public ComputeBuffer GetBuffer(int nameID) => _buffers.GetValueOrDefault(nameID);
+
         public void Clear()
         {
             _buffers.Clear();
