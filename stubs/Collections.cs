@@ -56,21 +56,26 @@ namespace Unity.Collections
         }
 
         /// <summary>
-        /// The same bytes seen as U, without copying.
+        /// The same elements seen as U, without copying; T and U must be the same size.
         /// </summary>
         public NativeArray<U> Reinterpret<U>() where U : unmanaged
         {
-            long bytes = (long)Count * sizeof(T);
-            if (bytes % sizeof(U) != 0)
-                throw new InvalidOperationException($"{bytes} bytes are not a whole number of {typeof(U).Name}.");
-            return new NativeArray<U> { Buffer = Buffer, Count = (int)(bytes / sizeof(U)), Label = Allocator.None };
+            if (sizeof(T) != sizeof(U))
+                throw new InvalidOperationException($"{typeof(T).Name} is {sizeof(T)} bytes, {typeof(U).Name} is {sizeof(U)}.");
+            return new NativeArray<U> { Buffer = Buffer, Count = Count, Label = Allocator.None };
         }
 
+        /// <summary>
+        /// The same bytes seen as U, without copying.
+        /// </summary>
         public NativeArray<U> Reinterpret<U>(int expectedTypeSize) where U : unmanaged
         {
             if (expectedTypeSize != sizeof(T))
                 throw new InvalidOperationException($"{typeof(T).Name} is {sizeof(T)} bytes, not {expectedTypeSize}.");
-            return Reinterpret<U>();
+            long bytes = (long)Count * sizeof(T);
+            if (bytes % sizeof(U) != 0)
+                throw new InvalidOperationException($"{bytes} bytes are not a whole number of {typeof(U).Name}.");
+            return new NativeArray<U> { Buffer = Buffer, Count = (int)(bytes / sizeof(U)), Label = Allocator.None };
         }
     }
 

@@ -123,7 +123,7 @@ namespace UnityEngine
 
         public void GetData<T>(T[] data) where T : unmanaged
         {
-            var source = _bytes.Reinterpret<T>();
+            var source = _bytes.Reinterpret<T>(1);
             for (int i = 0; i < data.Length; ++i)
                 data[i] = source[i];
         }

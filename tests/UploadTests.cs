@@ -39,10 +39,14 @@ public class UploadTests
         Assert.Equal((1, 16), (structBuffer.count, structBuffer.stride));
 
         var native = new NativeArray<uint>(5, Allocator.Temp);
+        native[4] = 9;
         ComputeBuffer nativeBuffer = null;
         native.Populate(ref nativeBuffer, SlowGraphicsBufferUpdater.Default);
         native.Dispose();
         Assert.Equal((5, 4), (nativeBuffer.count, nativeBuffer.stride));
+        var nativeRead = new uint[5];
+        nativeBuffer.GetData(nativeRead);
+        Assert.Equal(9u, nativeRead[4]);
 
         var array = new uint[] { 3, 1, 2 };
         ComputeBuffer arrayBuffer = null;

@@ -57,7 +57,7 @@ namespace RenderCore
                 buffer = new ComputeBuffer(array.Length, len, ComputeBufferType.Constant);
 
             var u = updater;
-            u.Push(buffer, array.Reinterpret<byte>());
+            u.Push(buffer, array.Reinterpret<byte>(len));
         }
 
         public static unsafe void Populate<T, TUpdater>(this T[] content,
