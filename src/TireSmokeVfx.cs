@@ -143,8 +143,8 @@ public class TireSmokeVfx : GpuVfxBase
     }
 
     /// <summary>
-    /// spawnOnce is the number of filled emission spots this frame; it sets both emitter count and
-    /// total emit count.
+    /// spawnOnce is the number of filled emission spots this frame; it sets the emitter count, the
+    /// total emit count and the spawn dispatch size.
     /// </summary>
     public void SetupSpawnInfo(CommandBuffer buffer, ComputeBuffer spawnInfo,
         ComputeBuffer carInfo, ComputeBuffer wheelInfo, int spawnOnce)
@@ -155,6 +155,7 @@ public class TireSmokeVfx : GpuVfxBase
 
         _config.GlobalEmissionData.gEmittersCount = (uint)spawnOnce;
         _config.GlobalEmissionData.gEmitCountTotal = (uint)spawnOnce;
+        _config.SpawnParams.SpawnOnce = (uint)spawnOnce;
 
         // Buffers must be bound before Spawn, which dispatches immediately.
         Spawn(buffer);

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Unity.Mathematics;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Xunit;
 
 // The module's events and Time are static: tests run one at a time.
@@ -50,5 +51,16 @@ public class SimulationTests
             host.Cleanup();
             WheelSmokeGpuSimulation.OnGpuEmissionStep -= emit;
         }
+    }
+
+    [Fact]
+    public void SpawnDispatchCoversEveryFilledSpot()
+    {
+        var vfx = new TireSmokeVfx(SmokeHost.CreateVfxConfig());
+        var cmd = new CommandBuffer();
+        var spots = new ComputeBuffer(300, 16, ComputeBufferType.Structured);
+        vfx.SetupSpawnInfo(cmd, spots, spots, spots, 300);
+        Assert.Equal(2, cmd.Calls.Single(c => c.Name == "DispatchCompute").Args[2]);
+        vfx.Dispose();
     }
 }
