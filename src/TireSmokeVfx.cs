@@ -127,14 +127,15 @@ public class TireSmokeVfx : GpuVfxBase
 
     public override void Dispose()
     {
-        // Only the constant buffers created lazily by BindConstantData are released here; wheel
-        // and car buffers belong to the caller.
+        // The constant buffers created lazily by BindConstantData and the size texture are
+        // released here; wheel and car buffers belong to the caller.
         base.Dispose();
 
         PropertyBlock.Clear();
         _emitConstants?.Dispose();
         _updateConstants?.Dispose();
         _renderConstants?.Dispose();
+        UnityEngine.Object.Destroy(_sizeOverLifetime);
     }
 
     public void ResetCounters()

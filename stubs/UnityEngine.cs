@@ -18,6 +18,13 @@ namespace UnityEngine
         /// What the engine's `if (obj)` checks: false for a missing object.
         /// </summary>
         public static implicit operator bool(Object obj) => obj is not null;
+
+        /// <summary>
+        /// Frees the object's engine memory in the engine; there is none here.
+        /// </summary>
+        public static void Destroy(Object obj)
+        {
+        }
     }
 
     public class ScriptableObject : Object
