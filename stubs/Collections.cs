@@ -56,16 +56,6 @@ namespace Unity.Collections
         }
 
         /// <summary>
-        /// The same elements seen as U, without copying; T and U must be the same size.
-        /// </summary>
-        public NativeArray<U> Reinterpret<U>() where U : unmanaged
-        {
-            if (sizeof(T) != sizeof(U))
-                throw new InvalidOperationException($"{typeof(T).Name} is {sizeof(T)} bytes, {typeof(U).Name} is {sizeof(U)}.");
-            return new NativeArray<U> { Buffer = Buffer, Count = Count, Label = Allocator.None };
-        }
-
-        /// <summary>
         /// The same bytes seen as U, without copying.
         /// </summary>
         public NativeArray<U> Reinterpret<U>(int expectedTypeSize) where U : unmanaged
