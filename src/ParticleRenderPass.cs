@@ -88,7 +88,7 @@ public class ParticleRenderPass : CustomPass
     {
         base.Setup(renderContext, cmd);
 
-        _blurKernel = OnePassBlur.FindKernel("BlurMS");
+        _blurKernel = OnePassBlur.FindKernel(ShaderProperties.BlurMs);
         _simulation = new WheelSmokeGpuSimulation(ref SimulationData);
     }
 
@@ -140,7 +140,7 @@ public class ParticleRenderPass : CustomPass
         ctx.cmd.SetRenderTarget(ShaderProperties.WheelSmokeMask);
         // Cleared before depth-rebuild subscribers draw into it, so pixels they leave alone stay
         // 0.
-        ctx.cmd.ClearRenderTarget(true, true, new Color(0, 0, 0, 0));
+        ctx.cmd.ClearRenderTarget(true, true, Color.clear);
         {
             OnDepthMapRebuild?.Invoke(pCtx);
         }
@@ -148,7 +148,7 @@ public class ParticleRenderPass : CustomPass
         var finalResolution = new int2(ctx.hdCamera.actualWidth, ctx.hdCamera.actualHeight);
         ctx.cmd.SetViewport(new Rect(0, 0, finalResolution.x, finalResolution.y));
         ctx.cmd.SetRenderTarget(ShaderProperties.WheelSmokeTempId);
-        ctx.cmd.ClearRenderTarget(true, true, new Color(0, 0, 0, 0));
+        ctx.cmd.ClearRenderTarget(true, true, Color.clear);
 
         {
             // The viewport covers half the actual camera size, matching the half-resolution smoke

@@ -106,7 +106,7 @@ public class TireSmokeVfx : GpuVfxBase
     /// LifetimeInv.
     /// </summary>
     public TireSmokeVfx(TireSmokeVfxConfig config)
-        : base(config.SpawnParams.TotalParticles, config.ByteStride, 6)
+        : base(config.SpawnParams.TotalParticles, config.ByteStride, ProceduralIndicesCount)
     {
         _config = config;
 
@@ -268,7 +268,7 @@ public class TireSmokeVfx : GpuVfxBase
         buffer.SetComputeBufferParam(_config.UpdateShader, updateKernel, LocalShaderProperties.Wheels, _wheelsData);
 
         // Thread groups come from the indirect args prepared by SetupIndirectUpdate.
-        buffer.DispatchCompute(_config.UpdateShader, updateKernel, Bucket.IndirectArgs, 0);
+        buffer.DispatchCompute(_config.UpdateShader, updateKernel, Bucket.IndirectArgs, ComputeIndirectOffset);
         
         SetupIndirectArguments(buffer, _kernels.SetupIndirectRender);
         
@@ -284,7 +284,7 @@ public class TireSmokeVfx : GpuVfxBase
     /// Default offset 12 bytes skips the first three uints of the indirect args, where draw
     /// arguments start.
     /// </summary>
-    private void Render(CommandBuffer buffer, int pass, int indirectOffset = 12)
+    private void Render(CommandBuffer buffer, int pass, int indirectOffset = RenderIndirectOffset)
     {
         var properties = PropertyBlock;
         var material = _config.Material;
