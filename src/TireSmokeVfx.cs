@@ -16,7 +16,7 @@ public class TireSmokeVfx : GpuVfxBase
     private readonly TireSmokeVfxConfig _config;
     private readonly ParticleKernelProperties _kernels;
 
-    private TireSmokeVfx.RenderParams _renderParams;
+    private RenderParams _renderParams;
     private Texture2D _sizeOverLifetime;
 
     /// <summary>
@@ -111,8 +111,7 @@ public class TireSmokeVfx : GpuVfxBase
         _config = config;
 
         // Random.Range with int bounds excludes the upper bound, so the seed is 0..65535.
-        uint seed = (uint)UnityEngine.Random.Range(0, 65536);
-        _config.SpawnParams.Seed = seed;
+        _config.SpawnParams.Seed = (uint)UnityEngine.Random.Range(0, 65536);
 
         _renderParams = new RenderParams
         {
@@ -167,8 +166,7 @@ public class TireSmokeVfx : GpuVfxBase
         base.Spawn(buffer);
 
         // A fresh seed each spawn keeps successive batches from repeating the same random pattern.
-        uint seed = (uint)UnityEngine.Random.Range(0, 65536);
-        _config.SpawnParams.Seed = seed;
+        _config.SpawnParams.Seed = (uint)UnityEngine.Random.Range(0, 65536);
 
         BindConstantData(buffer, ref _config.GlobalEmissionData, ref _emitConstants);
 

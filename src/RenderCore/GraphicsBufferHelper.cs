@@ -24,8 +24,7 @@ namespace RenderCore
             if (buffer is null)
                 buffer = new ComputeBuffer(1, len, ComputeBufferType.Constant);
 
-            var u = updater;
-            u.Push(buffer, convertContent);
+            updater.Push(buffer, convertContent);
         }
         
         /// <summary>
@@ -41,9 +40,8 @@ namespace RenderCore
             
             if (buffer is null)
                 buffer = new ComputeBuffer(count, len, ComputeBufferType.Constant);
-            
-            var u = updater;
-            u.Push(buffer, convertContent);
+
+            updater.Push(buffer, convertContent);
         }
 
         public static void Populate<T, TUpdater>(this NativeArray<T> array, ref ComputeBuffer buffer, in TUpdater updater)
@@ -56,8 +54,7 @@ namespace RenderCore
             if (buffer is null)
                 buffer = new ComputeBuffer(array.Length, len, ComputeBufferType.Constant);
 
-            var u = updater;
-            u.Push(buffer, array.Reinterpret<byte>(len));
+            updater.Push(buffer, array.Reinterpret<byte>(len));
         }
 
         public static unsafe void Populate<T, TUpdater>(this T[] content,
@@ -73,9 +70,8 @@ namespace RenderCore
 
                 if (buffer is null)
                     buffer = new ComputeBuffer(content.Length, len, ComputeBufferType.Constant);
-            
-                var u = updater;
-                u.Push(buffer, convertContent);
+
+                updater.Push(buffer, convertContent);
             }
         }
     }
