@@ -37,13 +37,13 @@ public class WheelSmokeGpuSimulation
         _vfx = (TireSmokeVfx)simulationParams.VfxConfig.CreateInstance();
         _emissionState = new WheelGpuEmissionState();
         _emissionConfig = simulationParams.EmissionConfig;
-        int maxCars = simulationParams.MaxEmissiveWheels;
+        int maxWheels = simulationParams.MaxEmissiveWheels;
         _renderShadows = simulationParams.RenderShadow;
 
         // Four wheels per car, so car capacity is wheel capacity shifted right by 2, e.g. 64
         // wheels give 16 cars.
-        _rawCarInfo = new NativeArray<SmokeCar>(maxCars >> 2, Allocator.Persistent);
-        _rawWheelInfo = new NativeArray<SmokeWheel>(maxCars, Allocator.Persistent);
+        _rawCarInfo = new NativeArray<SmokeCar>(maxWheels >> 2, Allocator.Persistent);
+        _rawWheelInfo = new NativeArray<SmokeWheel>(maxWheels, Allocator.Persistent);
         _rawSpawnData = new NativeArray<EmittingSpot>(simulationParams.EmissionCapacity, Allocator.Persistent);
 
         int stride = UnsafeUtility.SizeOf<EmittingSpot>();
@@ -51,16 +51,16 @@ public class WheelSmokeGpuSimulation
             ComputeBufferType.Structured, ComputeBufferMode.SubUpdates);
 
         stride = UnsafeUtility.SizeOf<SmokeWheel>();
-        _wheelInfo = new ComputeBuffer(maxCars, stride, ComputeBufferType.Structured, ComputeBufferMode.SubUpdates);
+        _wheelInfo = new ComputeBuffer(maxWheels, stride, ComputeBufferType.Structured, ComputeBufferMode.SubUpdates);
 
         stride = UnsafeUtility.SizeOf<SmokeCar>();
-        _carInfo = new ComputeBuffer(maxCars >> 2, stride, ComputeBufferType.Structured, ComputeBufferMode.SubUpdates);
+        _carInfo = new ComputeBuffer(maxWheels >> 2, stride, ComputeBufferType.Structured, ComputeBufferMode.SubUpdates);
 
         _emissionState.Fill(_emissionConfig);
         _lastActiveCars = 0;
 
         ParticleSimulationPass.OnSimulate += SimulationStep;
-        ParticleRenderPass.OnParticleRendering += RenderMask;
+        ParticleRenderPass.OnParticleRendering += RenderParticles;
         ParticleRenderPass.OnDepthMapRebuild += RenderDepthMap;
         CustomShadowPass.OnShadowAtlasRendering += RenderShadows;
     }
@@ -68,7 +68,7 @@ public class WheelSmokeGpuSimulation
     public void Dispose()
     {
         ParticleSimulationPass.OnSimulate -= SimulationStep;
-        ParticleRenderPass.OnParticleRendering -= RenderMask;
+        ParticleRenderPass.OnParticleRendering -= RenderParticles;
         ParticleRenderPass.OnDepthMapRebuild -= RenderDepthMap;
         CustomShadowPass.OnShadowAtlasRendering -= RenderShadows;
 
@@ -142,8 +142,8 @@ public class WheelSmokeGpuSimulation
         _emissionState.WheelsData = _rawWheelInfo;
 
         // Temp allocation lives only for this call and is disposed below.
-        var clearRequestArray = new NativeHashSet<uint>(_rawCarInfo.Length, Allocator.Temp);
-        var clearState = new CarSmokeClearState(clearRequestArray);
+        var clearRequests = new NativeHashSet<uint>(_rawCarInfo.Length, Allocator.Temp);
+        var clearState = new CarSmokeClearState(clearRequests);
 
         // Collect smoke clear requests
         CollectGpuClearRequests?.Invoke(clearState);
@@ -167,7 +167,7 @@ public class WheelSmokeGpuSimulation
         }
         else if (!clearState.Requests.IsEmpty)
         {
-            var smokeClearCars = clearRequestArray.ToNativeArray(Allocator.Temp);
+            var smokeClearCars = clearRequests.ToNativeArray(Allocator.Temp);
             // special case when all cars are requested
             if (smokeClearCars.Length == _emissionState.CarId)
                 _vfx.ResetCounters();
@@ -179,7 +179,7 @@ public class WheelSmokeGpuSimulation
 
         // Remembered so a drop to zero cars next frame is detected.
         _lastActiveCars = _emissionState.CarId;
-        clearRequestArray.Dispose();
+        clearRequests.Dispose();
 
 
         // 4) spawn
@@ -197,7 +197,7 @@ public class WheelSmokeGpuSimulation
         _vfx.Update(buffer, _carInfo, _wheelInfo, ref viewProjection, position, fov);
     }
 
-    private unsafe void RenderMask(IntPtr ptr)
+    private unsafe void RenderParticles(IntPtr ptr)
     {
         ref var context = ref UnsafeUtility.AsRef<CustomPassContext>((void*)ptr);
         _vfx.Render(context.cmd);
